@@ -48,7 +48,7 @@ public static class LeftoverScanner
         ScanServices(ctx, env);
         ScanTasks(ctx, env);
 
-        if (app.Kind == AppKind.Classic && Uninstaller.EntryExists(app))
+        if (app.Kind == AppKind.Desktop && Uninstaller.EntryExists(app))
             Add(ctx, LeftoverType.RegistryKey, app.RegistryPath, null,
                 Confidence.VeryHigh, "Its uninstall entry");
 
@@ -141,7 +141,7 @@ public static class LeftoverScanner
         c.OtherNames.ExceptWith(new[] { "" });
 
         // Locations
-        if (app.Kind == AppKind.Classic)
+        if (app.Kind == AppKind.Desktop)
         {
             // InstallLocation wins. DerivedLocation is tried only when it is missing or fails
             // IsDeletableFolder. Either one is dropped when it overlaps another program's folder.
@@ -179,7 +179,7 @@ public static class LeftoverScanner
     static bool IsSameApp(InstalledApp a, InstalledApp b)
     {
         // A non-classic app never equals any entry, so every entry counts as "other".
-        if (a.Kind != AppKind.Classic) return false;
+        if (a.Kind != AppKind.Desktop) return false;
         if (b.Hive == a.Hive &&
             string.Equals(b.RegistrySubKey, a.RegistrySubKey, StringComparison.OrdinalIgnoreCase))
             return true;

@@ -38,7 +38,7 @@ namespace Janitor
             {
                 // Ticks Likely and anything ranked above it and clears the rest; this relies on
                 // Confidence values being ordered from least to most sure.
-                foreach (var l in items) l.IsChecked = l.Confidence >= Confidence.Likely;
+                foreach (var l in items) l.IsChecked = l.Confidence >= Confidence.Good;
             };
             ((Button)win.FindName("BtnAll")).Click += (s, e) =>
             {

@@ -152,14 +152,14 @@ namespace Janitor
 
             // Progress and logs.
             activity = new ActivityWindowController(win);
-            Find<Button>("BtnActivity").Click += (s, e) => activity.Show();
+            Find<Button>("BtnActivity").Click += (s, e) => activity.Show(true);
             Find<Button>("BtnAbout").Click += (s, e) => AboutWindow.Show(win);
             Find<StackPanel>("Brand").MouseLeftButtonUp += (s, e) => AboutWindow.Show(win);
             Find<Button>("BtnPro").Click += (s, e) => ProWindowController.Show(win);
             Find<Button>("BtnMonitorPro").Click += (s, e) => ProWindowController.Show(win);
             UpdateProButton();
             Licensing.Changed += UpdateProButton;
-            btnHistory.Click += (s, e) => new HistoryWindowController(win).Show();
+            btnHistory.Click += (s, e) => new HistoryWindowController(win, null).Show();
             btnUpdates.Click += async (s, e) =>
             {
                 var w = new UpdatesWindowController(win, lastUpdates, lastUpdateError, activity);
@@ -564,7 +564,7 @@ namespace Janitor
 
             // The activity written from here on is saved into the run's history folder.
             int since = Activity.Mark;
-            if (Settings.ActivityAutoOpen) activity.Show(focus: false);
+            if (Settings.ActivityAutoOpen) activity.Show(false);
             Activity.Busy(true);
             Activity.Step((force ? "Force removing " : "Uninstalling ") + targets.Count + " program"
                 + (targets.Count == 1 ? "" : "s") + ": " + string.Join(", ", targets.Take(5).Select(a => a.Name))

@@ -251,7 +251,7 @@ namespace Janitor
                         + (app.Kind == AppKind.Store ? " | pkg=" + app.PackageName : "")
                         + (app.LinkedApp != null ? " | LINKED with " + app.LinkedApp.Name + " (" + app.LinkedApp.KindText + ")" : ""));
                     // Programs show their registry key, Store apps their package full name.
-                    sb.AppendLine("   loc=" + (app.InstallLocation ?? "") + "  derived=" + (app.DerivedLocation ?? "") + "  " + (app.Kind == AppKind.Program ? app.RegistryPath : app.PackageFullName));
+                    sb.AppendLine("   loc=" + (app.InstallLocation ?? "") + "  derived=" + (app.DerivedLocation ?? "") + "  " + (app.Kind == AppKind.Desktop ? app.RegistryPath : app.PackageFullName));
                     foreach (Leftover lo in LeftoverScanner.Scan(app, env))
                         sb.AppendLine("   [" + lo.ConfidenceText + "] " + lo.TypeText + ": " + lo.DisplayPath + "  (" + lo.Reason + ")");
                 }
