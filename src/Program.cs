@@ -163,6 +163,14 @@ namespace Janitor
                             ThemeManager.Preview(ThemeMode.Dark);
                             SavePng(pw, Path.Combine(dir, "pro-dark.png"));
                             pw.Close();
+
+                            Window uw = main.CreateUpdatesWindowForSnapshot();
+                            uw.WindowStartupLocation = WindowStartupLocation.Manual;
+                            uw.Left = -5000; uw.Top = 0;
+                            uw.ShowActivated = false;
+                            uw.Show();
+                            SavePng(uw, Path.Combine(dir, "updates-dark.png"));
+                            uw.Close();
                         }
                         finally
                         {

@@ -39,5 +39,26 @@ namespace Janitor.Tests
                 Assert.DoesNotContain(found, l => l.Path == other);
             }
         }
+
+        [Fact]
+        public void Scan_LeavesAFolderUnsureAndUnticked_WhenAnotherAppHasTheSameName()
+        {
+            using (var data = new TempData())
+            {
+                string named = Path.Combine(data.Root, "Fabrikam Notes");
+                Directory.CreateDirectory(named);
+                var app = new InstalledApp { Kind = AppKind.Store, Name = "Fabrikam Notes", Publisher = "Fabrikam Inc.", PackageName = "FabrikamInc.FabrikamNotes" };
+                // The desktop half of the same product still uses the folder's name.
+                var env = new ScanEnvironment
+                {
+                    Entries = new List<InstalledApp> { new InstalledApp { Kind = AppKind.Desktop, Name = "Fabrikam Notes 3.1", Publisher = "Fabrikam Inc." } }
+                };
+
+                var folder = Assert.Single(LeftoverScanner.Scan(app, env));
+                Assert.Equal(named, folder.Path);
+                Assert.Equal(Confidence.Questionable, folder.Confidence);
+                Assert.False(folder.IsChecked);
+            }
+        }
     }
 }

@@ -29,6 +29,20 @@ namespace Janitor.Tests
         }
 
         [Fact]
+        public void Parse_WithoutASourceColumn_LeavesTheSourceEmpty()
+        {
+            var items = UpdateManager.Parse(
+                "Name        Id              Version  Available\n" +
+                "-----------------------------------------------\n" +
+                "Fabrikam    Fabrikam.Notes  1.0      2.0\n");
+            var item = Assert.Single(items);
+            Assert.Equal("Fabrikam", item.Name);
+            Assert.Equal("Fabrikam.Notes", item.Id);
+            Assert.Equal("2.0", item.Available);
+            Assert.Equal("", item.Source);
+        }
+
+        [Fact]
         public void CompareVersions_ComparesNumbersPartByPart()
         {
             Assert.True(UpdateManager.CompareVersions("1.10", "1.9") > 0);
