@@ -185,8 +185,8 @@ foreach ($p in Get-AppxPackage) {
             if (dateStr != null && DateTime.TryParseExact(dateStr.Trim(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
                 a.InstallDate = dt;
 
-            // not every installer records the folder that was picked, so work it out from what is left behind
-            if (string.IsNullOrEmpty(a.InstallLocation)) a.DerivedLocation = DeriveLocation(a);
+            // not every installer records the folder that was picked, or one that can be used, so work it out from what is left behind
+            if (string.IsNullOrEmpty(a.InstallLocation) || !PathSafety.IsDeletableFolder(a.InstallLocation)) a.DerivedLocation = DeriveLocation(a);
             return a;
         }
 

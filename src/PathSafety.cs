@@ -73,16 +73,20 @@ namespace Janitor
             var special = Distinct(dataRoots.Concat(ShortcutRoots()).Concat(new[]
             {
                 StartMenuUser, StartMenuCommon, Special(Environment.SpecialFolder.UserProfile)
-            })).Select(Trim);
+            })).Select(Trim).ToList();
             // The folder itself, or one that holds it, such as C:\Users.
             if (special.Any(s => s.Equals(full, StringComparison.OrdinalIgnoreCase) || Inside(s, full))) return false;
 
             string leaf = Names.Normalize(Path.GetFileName(full));
-            if (Names.IsProtected(leaf)) return false;
+            string parent = Trim(Path.GetDirectoryName(full) ?? "");
+            // A generic name is a system or shared folder only in a drive root, a special folder or a
+            // protected parent: Program Files\Common Files stays, Contoso\Tool\bin may go.
+            if (Names.IsProtected(leaf) && (parent.Equals(Trim(root), StringComparison.OrdinalIgnoreCase)
+                || special.Any(s => s.Equals(parent, StringComparison.OrdinalIgnoreCase))
+                || Names.IsProtected(Names.Normalize(Path.GetFileName(parent))))) return false;
             // Program Files\Google goes with every Google program; Google\Chrome may go.
-            string parent = Path.GetDirectoryName(full);
-            if (Names.IsSharedVendor(leaf) && parent != null
-                && dataRoots.Any(r => r.Equals(Trim(parent), StringComparison.OrdinalIgnoreCase))) return false;
+            if (Names.IsSharedVendor(leaf)
+                && dataRoots.Any(r => r.Equals(parent, StringComparison.OrdinalIgnoreCase))) return false;
             return true;
         }
     }

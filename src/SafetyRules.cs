@@ -39,6 +39,13 @@ namespace Janitor
             new Rule(SafetyLevel.Protected, @"WebView2",
                 "Shows web pages inside other apps, such as Teams, Outlook and the widgets. They stop working without it.",
                 "Install the Evergreen WebView2 Runtime from Microsoft."),
+            // Before the sound rule, which would take "Realtek Ethernet Controller Driver".
+            new Rule(SafetyLevel.Protected, @"^(Intel|Realtek|Qualcomm|MediaTek|Broadcom|Marvell|Killer)\b.*(Wi-?Fi|Wireless|WLAN|Bluetooth|Ethernet|GbE|Network|Atheros)|(Wi-?Fi|Wireless|WLAN|Ethernet|Bluetooth|Network) (Driver|Adapter)",
+                "The driver for your Wi-Fi, Ethernet or Bluetooth hardware. This PC can lose its internet connection, and with it Windows Update, or its Bluetooth devices.",
+                "Download the driver from your PC's or the chip maker's website, on another device if this one is offline, or let Windows Update find it once you're connected."),
+            new Rule(SafetyLevel.Protected, @"Chipset|^Intel.*(Management Engine|Serial IO|Rapid Storage|Dynamic (Platform|Tuning))|^AMD.*(SMBus|GPIO|PSP|I2C)",
+                "The chipset driver, which lets Windows use the parts on the main board, such as USB, storage and power. Devices, sleep or speed may stop working properly.",
+                "Download the chipset driver from your PC's or the chip maker's website, or let Windows Update find it."),
             new Rule(SafetyLevel.Protected, @"^NVIDIA (Graphics|HD Audio)|^AMD Software|Intel.*Graphics|^Realtek.*(Audio|Driver)|(Graphics|Display|Audio|Sound) Driver",
                 "The driver for your graphics or sound hardware. The screen, games or sound may stop working properly.",
                 "Download the driver from your PC's or the chip maker's website, or let Windows Update find it."),

@@ -95,7 +95,8 @@ namespace Janitor
         }
 
         const uint FO_DELETE = 3;
-        const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400;
+        const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400,
+            FOF_WANTNUKEWARNING = 0x4000;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         struct SHFILEOPSTRUCT
@@ -121,7 +122,8 @@ namespace Janitor
                 wFunc = FO_DELETE,
                 // The list of paths ends with a second null.
                 pFrom = path + "\0",
-                fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI
+                // Without the nuke warning, what can't go to the bin is deleted for good, silently.
+                fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI | FOF_WANTNUKEWARNING
             };
             return SHFileOperation(ref op);
         }

@@ -25,6 +25,11 @@ namespace Janitor.Tests
                 }
                 finally { SafetyRules.AllowProtected = false; }
 
+                // A network driver gets its own text, not the sound driver's.
+                var lan = SafetyRules.Classify(new InstalledApp { Name = "Realtek Ethernet Controller Driver" });
+                Assert.Equal(SafetyLevel.Protected, lan.Level);
+                Assert.Contains("Ethernet", lan.What);
+
                 var hevc = new InstalledApp { Kind = AppKind.Store, Name = "HEVC Video Extensions from Device Manufacturer", PackageName = "Microsoft.HEVCVideoExtension" };
                 Assert.Equal(SafetyLevel.Caution, SafetyRules.Classify(hevc).Level);
 
@@ -65,6 +70,8 @@ namespace Janitor.Tests
                 Assert.False(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Microsoft")));
                 Assert.False(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Google")));
                 Assert.False(PathSafety.IsDeletableFolder(Path.Combine("Fabrikam", "Notes")));
+                Assert.False(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Microsoft", "Windows")));
+                Assert.True(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Fabrikam", "Notes", "bin")));
                 Assert.True(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Google", "Chrome")));
                 Assert.True(PathSafety.IsDeletableFolder(Path.Combine(data.Root, "Fabrikam Notes")));
             }
