@@ -32,11 +32,13 @@ namespace Janitor
     public static class Activity
     {
         /// <summary>
-        /// Gate guards All and _lastText. Lines is only ever changed through Post, so it stays on
-        /// the dispatcher thread that the bound list reads from.
+        /// Gate guards All, _dropped and _lastText. Lines is only ever changed through Post, so it
+        /// stays on the dispatcher thread that the bound list reads from.
         /// </summary>
         private static readonly object Gate = new object();
         private static readonly List<ActivityLine> All = new List<ActivityLine>();
+        // Lines trimmed off the front of All, so a mark still points at the same line.
+        private static int _dropped;
         public static readonly System.Collections.ObjectModel.ObservableCollection<ActivityLine> Lines = new System.Collections.ObjectModel.ObservableCollection<ActivityLine>();
         /// <summary>
         /// The window keeps at most MaxLines. All keeps up to 10000 and then drops the oldest
@@ -66,21 +68,21 @@ namespace Janitor
         }
 
         /// <summary>
-        /// A position in All for a later SaveSince. A mark past the end, as after Clear, saves an
-        /// empty file rather than throwing.
+        /// A position in the transcript for a later SaveSince. A mark past the end, as after Clear,
+        /// saves an empty file rather than throwing.
         /// </summary>
         public static int Mark
         {
             get
             {
-                lock (Gate) return All.Count;
+                lock (Gate) return _dropped + All.Count;
             }
         }
 
         public static void SaveSince(int mark, string file)
         {
             List<ActivityLine> copy;
-            lock (Gate) copy = All.Skip(Math.Min(mark, All.Count)).ToList();
+            lock (Gate) copy = All.Skip(Math.Min(mark - _dropped, All.Count)).ToList();
             File.WriteAllLines(file, copy.Select(delegate(ActivityLine l) { return l.ToString(); }), System.Text.Encoding.UTF8);
         }
 
@@ -111,7 +113,7 @@ namespace Janitor
                 _lastText = text;
                 All.Add(line);
                 // Trimming half at once, not one by one, keeps this rare: 10001 lines become 5001.
-                if (All.Count > 10000) All.RemoveRange(0, MaxLines);
+                if (All.Count > 10000) { All.RemoveRange(0, MaxLines); _dropped += MaxLines; }
             }
             Post(delegate
             {

@@ -433,7 +433,10 @@ public static class LeftoverScanner
 
                     // Unlike folders, every unmatched key is searched one level down, not just the
                     // publisher's key.
-                    using var pubKey = baseKey.OpenSubKey(publisher);
+                    // A key that can't be opened is skipped, so it doesn't end the hive's scan.
+                    RegistryKey? opened;
+                    try { opened = baseKey.OpenSubKey(publisher); } catch { continue; }
+                    using var pubKey = opened;
                     if (pubKey == null) continue;
 
                     var inner = pubKey.GetSubKeyNames();
@@ -452,13 +455,13 @@ public static class LeftoverScanner
                         }
                     }
 
-                    // A key is listed whole only when all its subkeys matched, it holds no values
-                    // of its own, every match was Good and the publisher has nothing else
-                    // installed.
+                    // A publisher's key is listed whole only when all its subkeys matched, it
+                    // holds no values of its own, every match was Good and the publisher has
+                    // nothing else installed.
                     if (hit.Count > 0 && hit.Count == inner.Length
                         && pubKey.ValueCount == 0)
                     {
-                        if (allGood && !c.PublisherHasOtherApps)
+                        if (isPub && allGood && !c.PublisherHasOtherApps)
                         {
                             c.Found.RemoveAll(l => l.Type == LeftoverType.RegistryKey
                                 && hit.Contains(l.Path));
@@ -530,9 +533,11 @@ public static class LeftoverScanner
 
                 foreach (var sub in appPaths.GetSubKeyNames())
                 {
-                    using var k = appPaths.OpenSubKey(sub);
                     // The default value holds the registered executable path. A key that cannot be
                     // opened gives null and is skipped.
+                    RegistryKey? opened;
+                    try { opened = appPaths.OpenSubKey(sub); } catch { continue; }
+                    using var k = opened;
                     var path = k?.GetValue("") as string;
                     if (UnderLocation(c, path))
                         Add(c, LeftoverType.RegistryKey,
@@ -589,7 +594,7 @@ public static class LeftoverScanner
             if (seen.Add(l.Key)) unique.Add(l);
 
         // If a folder or a registry key is already on the list, anything
-        // inside it is simply part of it.
+        // inside it is simply part of it, unless it is surer than the folder or key.
         var filtered = new List<Leftover>();
         foreach (var l in unique)
         {
@@ -601,7 +606,8 @@ public static class LeftoverScanner
                 && (p.Type == LeftoverType.Folder && (l.Type == LeftoverType.Folder || l.Type == LeftoverType.File)
                     || p.Type == LeftoverType.RegistryKey &&
                        (l.Type == LeftoverType.RegistryKey || l.Type == LeftoverType.RegistryValue))
-                && l.Path.StartsWith(p.Path + "\\", StringComparison.OrdinalIgnoreCase));
+                && l.Path.StartsWith(p.Path + "\\", StringComparison.OrdinalIgnoreCase)
+                && p.Confidence >= l.Confidence);
             if (parent == null) filtered.Add(l);
         }
 

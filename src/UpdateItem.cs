@@ -11,6 +11,8 @@ namespace Janitor {
         public string Version { get; set; }
         public string Available { get; set; }
         public string Source { get; set; }
+        // winget can't read the installed version, even when Version shows the one found on disk.
+        public bool VersionUnknown { get; set; }
         bool _checked = true;
         string _status = "Update available";
         string _tone = "Info";

@@ -130,8 +130,10 @@ public static class UpdateManager
         needsReinstall = false;
         string argUpgrade = "upgrade --id " + Shell.Quote(item.Id) + " --exact --silent"
             + " --accept-package-agreements --accept-source-agreements --disable-interactivity";
-        // This matches the --include-unknown that Check used to list these packages.
-        if (IsUnknownVersion(item.Version)) argUpgrade += " --include-unknown";
+        // This matches the --include-unknown that Check used to list these packages, also when
+        // the version shown is the one found on disk.
+        bool unknown = item.VersionUnknown || IsUnknownVersion(item.Version);
+        if (unknown) argUpgrade += " --include-unknown";
         if (!string.IsNullOrEmpty(item.Source)) argUpgrade += " --source " + Shell.Quote(item.Source);
 
         Activity.Step("Updating " + item.Name + "  " + item.Version + " → " + item.Available);
@@ -142,7 +144,7 @@ public static class UpdateManager
             Activity.Ok(item.Name + " updated to " + item.Available);
             // winget's own comparison can't tell for these, so remember what was installed and
             // later checks reconcile against it.
-            if (IsUnknownVersion(item.Version)) Settings.Set("installed." + item.Id, item.Available);
+            if (unknown) Settings.Set("installed." + item.Id, item.Available);
             return true;
         }
         message = LastLine(r.Output + "\n" + r.Error);
@@ -244,8 +246,9 @@ public static class UpdateManager
                 Activity.Detail("Hiding " + item.Name + ": its program file is already version " + onDisk + " (winget can't see the version)");
                 continue;
             }
-            // Show the version actually found on disk instead of "Unknown".
-            if (onDisk != null) item.Version = onDisk;
+            // Show the version actually found on disk instead of "Unknown". winget still can't
+            // see it, which Upgrade needs to know.
+            if (onDisk != null) { item.Version = onDisk; item.VersionUnknown = true; }
             kept.Add(item);
         }
         return kept;

@@ -124,6 +124,7 @@ namespace Janitor
             items = new ObservableCollection<UpdateItem>(list.Select(i => new UpdateItem
             {
                 Name = i.Name, Id = i.Id, Version = i.Version, Available = i.Available, Source = i.Source,
+                VersionUnknown = i.VersionUnknown,
                 IsChecked = Licensing.IsPro
             }));
             // Fill swaps in a new collection, so the grid has to be pointed at it again. Remaining
