@@ -220,6 +220,13 @@ public static class LeftoverScanner
         return null;
     }
 
+    // A subkey that is missing or denies reading gives null.
+    static RegistryKey? OpenOrNull(RegistryKey parent, string name)
+    {
+        try { return parent.OpenSubKey(name); }
+        catch { return null; }
+    }
+
     static bool IsPublisher(Ctx c, string name)
         => c.Publishers.Contains(Names.Normalize(name));
 
@@ -434,9 +441,7 @@ public static class LeftoverScanner
                     // Unlike folders, every unmatched key is searched one level down, not just the
                     // publisher's key.
                     // A key that can't be opened is skipped, so it doesn't end the hive's scan.
-                    RegistryKey? opened;
-                    try { opened = baseKey.OpenSubKey(publisher); } catch { continue; }
-                    using var pubKey = opened;
+                    using var pubKey = OpenOrNull(baseKey, publisher);
                     if (pubKey == null) continue;
 
                     var inner = pubKey.GetSubKeyNames();
@@ -535,9 +540,7 @@ public static class LeftoverScanner
                 {
                     // The default value holds the registered executable path. A key that cannot be
                     // opened gives null and is skipped.
-                    RegistryKey? opened;
-                    try { opened = appPaths.OpenSubKey(sub); } catch { continue; }
-                    using var k = opened;
+                    using var k = OpenOrNull(appPaths, sub);
                     var path = k?.GetValue("") as string;
                     if (UnderLocation(c, path))
                         Add(c, LeftoverType.RegistryKey,
