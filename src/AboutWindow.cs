@@ -25,7 +25,7 @@ namespace Janitor
             ((TextBlock)win.FindName("CopyrightText")).Text = "© 2026 Galneno LLC";
             ((TextBlock)win.FindName("DataText")).Text =
                 "Settings, your protect list and History (with registry backups) are kept in:\n" +
-                (Program.SiteShots ? "C:\\Users\\You\\AppData\\Local\\SysRefiner" : Settings.Folder) +
+                (Program.SiteShotsMode ? "C:\\Users\\You\\AppData\\Local\\SysRefiner" : Settings.Folder) +
                 "\nRemoved files go to the Recycle Bin.";
 
             const string website = "https://app-site.example";

@@ -528,11 +528,11 @@ public static class LeftoverScanner
     {
         // Without a folder, UnderLocation is always false, so there is nothing to find.
         if (c.Location == null && c.GuessedLocation == null) return;
-        foreach (var view in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+        foreach (var rootHive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
         {
             try
             {
-                using var hive = RegistryKey.OpenBaseKey(view, RegistryView.Registry64);
+                using var hive = RegistryKey.OpenBaseKey(rootHive, RegistryView.Registry64);
                 using var appPaths = hive.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths");
                 if (appPaths == null) continue;
 
@@ -544,7 +544,7 @@ public static class LeftoverScanner
                     var path = k?.GetValue("") as string;
                     if (UnderLocation(c, path))
                         Add(c, LeftoverType.RegistryKey,
-                            (view == RegistryHive.LocalMachine ? @"HKLM\" : @"HKCU\")
+                            (rootHive == RegistryHive.LocalMachine ? @"HKLM\" : @"HKCU\")
                             + @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + sub,
                             null, Confidence.VeryHigh, "Registered program path");
                 }

@@ -656,12 +656,12 @@ namespace Janitor
                     // leftover is recorded as kept.
                     if (left.Count > 0 && !Licensing.IsPro)
                     {
-                        var ownerP = ActivityWindowController.DialogOwner(activity, win);
-                        if (MessageBox.Show(ownerP,
+                        var proOwner = ActivityWindowController.DialogOwner(activity, win);
+                        if (MessageBox.Show(proOwner,
                             "Found " + left.Count + " leftover" + (left.Count == 1 ? "" : "s") + ".\n\n"
                             + "Cleaning them up is part of Pro ($10 lifetime). See Pro now?",
                             "SysRefiner", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
-                            ProWindowController.Show(ownerP);
+                            ProWindowController.Show(proOwner);
                         if (!Licensing.IsPro)
                         {
                             Activity.Info("Kept all " + left.Count + " leftovers (cleanup is part of Pro)");
@@ -682,11 +682,11 @@ namespace Janitor
                                 + " (keeping " + (left.Count - chosen.Count) + ")");
                             Activity.Detail("Backups go to " + runDir);
 
-                            var rep = await System.Threading.Tasks.Task.Run(() => LeftoverRemover.Remove(chosen, runDir, (msg2) =>
+                            var rep = await System.Threading.Tasks.Task.Run(() => LeftoverRemover.Remove(chosen, runDir, (progress) =>
                             {
                                 // The progress callback runs on the pool thread, so the status
                                 // text is updated through the dispatcher.
-                                win.Dispatcher.BeginInvoke((Action)(() => { statusText.Text = msg2; }));
+                                win.Dispatcher.BeginInvoke((Action)(() => { statusText.Text = progress; }));
                             }));
                             history.AddRange(rep.Entries);
                         }

@@ -26,7 +26,7 @@ namespace Janitor
             {
                 // Without a folder argument, --site-shots and --snapshot fall through to a normal
                 // elevated start.
-                return Janitor.SiteShots.Run(args[1]);
+                return SiteShots.Run(args[1]);
             }
             // Exercises every screen and saves PNGs for previewing themes
             // without a display to look at.
@@ -220,7 +220,7 @@ namespace Janitor
             using (FileStream fs = File.Create(file)) enc.Save(fs);
         }
 
-        public static bool SnapshotMode, SiteShots;
+        public static bool SnapshotMode, SiteShotsMode;
         public static Func<InstalledApp, bool> ShotFilter;
 
         public static bool IsAdmin()

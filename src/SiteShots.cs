@@ -26,7 +26,7 @@ namespace Janitor
         /// <summary>
         /// A fixed list of winget updates shown in the Updates screenshot.
         /// </summary>
-        static List<UpdateItem> RealUpdatesFrom19Nov()
+        static List<UpdateItem> DemoUpdates()
         {
             Func<string, string, string, string, UpdateItem> U = (n, id, v, a) => new UpdateItem
             {
@@ -141,7 +141,7 @@ namespace Janitor
         }
         public static int Run(string dir)
         {
-            Program.SiteShots = true;
+            Program.SiteShotsMode = true;
             Program.SnapshotMode = true;
             // Only installed programs whose names match the list appear in the shots. A null name
             // is tested as empty, which no entry matches.
@@ -212,7 +212,7 @@ namespace Janitor
 
                 // — UPDATES, dark —
                 ThemeManager.Preview(ThemeMode.Dark);
-                var up = new UpdatesWindowController(null, RealUpdatesFrom19Nov(), null, null).Window;
+                var up = new UpdatesWindowController(null, DemoUpdates(), null, null).Window;
                 Place(up, 0, 0); up.Show();
                 await Shot(up, Path.Combine(dir, "05-updates-dark.png"));
                 up.Close();

@@ -116,9 +116,9 @@ namespace Janitor {
                         string path = "";
                         // With no path, only the name prefixes can match.
                         try { path = proc.MainModule.FileName; } catch { }
-                        bool hasInstaller = name.StartsWith("un_") || name.StartsWith("au_") ||
+                        bool namedLikeHelper = name.StartsWith("un_") || name.StartsWith("au_") ||
                             name.StartsWith("unins") || name.StartsWith("_iu");
-                        if (!(hasInstaller || Under(path, tempDir) || Under(path, winTemp) ||
+                        if (!(namedLikeHelper || Under(path, tempDir) || Under(path, winTemp) ||
                               (!string.IsNullOrEmpty(installDir) && Under(path, installDir)))) continue;
 
                         any = true;

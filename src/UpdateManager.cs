@@ -231,10 +231,10 @@ public static class UpdateManager
             if (!IsUnknownVersion(item.Version)) { kept.Add(item); continue; }
             // winget's own comparison can't see these (the installer records no version); what the
             // last Upgrade wrote down and what's on disk are.
-            string went = Settings.Get("installed." + item.Id);
-            if (went != null && CompareVersions(went, item.Available) >= 0)
+            string recorded = Settings.Get("installed." + item.Id);
+            if (recorded != null && CompareVersions(recorded, item.Available) >= 0)
             {
-                Activity.Detail("Hiding " + item.Name + ": SysRefiner already installed " + went + " (its installer doesn't record a version)");
+                Activity.Detail("Hiding " + item.Name + ": SysRefiner already installed " + recorded + " (its installer doesn't record a version)");
                 continue;
             }
             // The desktop scan runs at most once, and only when a recorded version doesn't already
