@@ -225,7 +225,7 @@ namespace Janitor
                 string err = null;
                 // err is set inside the task and read only after the await. Any exception is
                 // dropped below and the badge keeps its old value.
-                var found = await System.Threading.Tasks.Task.Run(() => UpdateManager.Check(out err));
+                var found = await Task.Run(() => UpdateManager.Check(out err));
                 lastUpdates = found;
                 lastUpdateError = err;
                 ShowUpdateBadge();
@@ -576,7 +576,7 @@ namespace Janitor
                 if (chkRestore.IsChecked == true)
                 {
                     statusText.Text = "Creating a restore point (this can take a minute)…";
-                    var res = await System.Threading.Tasks.Task.Run(() => Uninstaller.CreateRestorePoint());
+                    var res = await Task.Run(() => Uninstaller.CreateRestorePoint());
                     // The result text starts with a prefix and a colon. Everything after the first
                     // colon is shown, so "ERR: off" shows "off".
                     if (res.StartsWith("ERR:") || res.StartsWith("WARN:"))
@@ -598,34 +598,32 @@ namespace Janitor
                 var toClean = new List<InstalledApp>();
                 var forced = new List<InstalledApp>();
                 int n = 0;
-                foreach (var raw in targets)
+                foreach (var target in targets)
                 {
                     n++;
-                    // Each Task.Run lambda gets its own copy of the current item.
-                    var captured = raw;
                     // Store apps still go through the normal uninstall, even in force mode.
-                    if (force && captured.Kind == AppKind.Desktop)
+                    if (force && target.Kind == AppKind.Desktop)
                     {
-                        Activity.Info("Force remove: skipping " + captured.Name + "'s uninstaller and going straight to cleanup");
+                        Activity.Info("Force remove: skipping " + target.Name + "'s uninstaller and going straight to cleanup");
                         // No history entry is written here. It is added after cleanup, once the
                         // uninstall entry can be checked.
-                        toClean.Add(captured);
-                        forced.Add(captured);
+                        toClean.Add(target);
+                        forced.Add(target);
                     }
                     else
                     {
-                        statusText.Text = "Uninstalling " + captured.Name + " (" + n + " of " + targets.Count + ")… finish any steps in its uninstaller window.";
-                        var res = await System.Threading.Tasks.Task.Run(() => Uninstaller.Uninstall(captured, quiet));
+                        statusText.Text = "Uninstalling " + target.Name + " (" + n + " of " + targets.Count + ")… finish any steps in its uninstaller window.";
+                        var res = await Task.Run(() => Uninstaller.Uninstall(target, quiet));
                         history.Add(new HistoryEntry
                         {
                             Status = res.Removed ? "Uninstalled" : "Not removed",
-                            Type = captured.Kind == AppKind.Store ? "Store app" : "Program",
-                            App = captured.Name,
-                            Item = captured.Name + (string.IsNullOrEmpty(captured.Version) ? "" : " " + captured.Version),
-                            Detail = res.Removed ? (captured.InstallLocation ?? "") : res.Message
+                            Type = target.Kind == AppKind.Store ? "Store app" : "Program",
+                            App = target.Name,
+                            Item = target.Name + (string.IsNullOrEmpty(target.Version) ? "" : " " + target.Version),
+                            Detail = res.Removed ? (target.InstallLocation ?? "") : res.Message
                         });
                         // Only apps that were actually removed are scanned for leftovers.
-                        if (res.Removed) toClean.Add(captured);
+                        if (res.Removed) toClean.Add(target);
                     }
                 }
 
@@ -682,7 +680,7 @@ namespace Janitor
                                 + " (keeping " + (left.Count - chosen.Count) + ")");
                             Activity.Detail("Backups go to " + runDir);
 
-                            var rep = await System.Threading.Tasks.Task.Run(() => LeftoverRemover.Remove(chosen, runDir, (progress) =>
+                            var rep = await Task.Run(() => LeftoverRemover.Remove(chosen, runDir, (progress) =>
                             {
                                 // The progress callback runs on the pool thread, so the status
                                 // text is updated through the dispatcher.

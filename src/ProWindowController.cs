@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -19,10 +20,9 @@ namespace Janitor
             w.MaxHeight = SystemParameters.WorkArea.Height;
             ((Image)w.FindName("Logo")).Source = ThemeManager.AppIcon;
 
-            Action refresh = null;
             // Rereads Licensing.IsPro and rebuilds every part that depends on it, so it can be run
             // again after activation or removal.
-            refresh = () =>
+            Action refresh = () =>
             {
                 var res = Application.Current.Resources;
                 var muted = (System.Windows.Media.Brush)res["TextMuted"];
@@ -32,10 +32,9 @@ namespace Janitor
                 var list = (ItemsControl)w.FindName("FeatureList");
                 // Marks and brushes are fixed at the time of the call and are rebuilt on the next
                 // refresh.
-                list.ItemsSource = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Select(Licensing.Features, f =>
-                        new { f.Name, f.Blurb, Mark = pro ? "✓" : "🔒",
-                              Brush = pro ? good : muted }));
+                list.ItemsSource = Licensing.Features.Select(f =>
+                    new { f.Name, f.Blurb, Mark = pro ? "✓" : "🔒",
+                          Brush = pro ? good : muted }).ToList();
 
                 ((TextBlock)w.FindName("EditionText")).Text = Licensing.EditionLabel;
                 ((Border)w.FindName("EditionPill")).Tag = pro ? "Good" : "Info";

@@ -58,41 +58,41 @@ namespace Janitor
             // With no matching program, a fixed name is used and the version is empty.
             string name = vlc != null ? vlc.Name : "VLC media player";
             string ver = vlc != null ? vlc.Version : "";
-            Janitor.Activity.Busy(true);
-            Janitor.Activity.Step("Uninstalling 1 program: " + name);
-            Janitor.Activity.Step("Creating a system restore point");
-            Janitor.Activity.Detail("> Checkpoint-Computer -RestorePointType APPLICATION_UNINSTALL");
-            Janitor.Activity.Ok("Restore point created");
-            Janitor.Activity.Step("Uninstalling " + name + " " + ver);
-            if (vlc != null) Janitor.Activity.Detail("Uninstall entry: " + vlc.RegistryPath);
-            Janitor.Activity.Info("Using the program's own uninstaller. Answer its questions if a window appears.");
+            Activity.Busy(true);
+            Activity.Step("Uninstalling 1 program: " + name);
+            Activity.Step("Creating a system restore point");
+            Activity.Detail("> Checkpoint-Computer -RestorePointType APPLICATION_UNINSTALL");
+            Activity.Ok("Restore point created");
+            Activity.Step("Uninstalling " + name + " " + ver);
+            if (vlc != null) Activity.Detail("Uninstall entry: " + vlc.RegistryPath);
+            Activity.Info("Using the program's own uninstaller. Answer its questions if a window appears.");
             string exe, args;
             CommandLine.Split(vlc != null ? vlc.UninstallString : "\"C:\\Program Files\\VideoLAN\\VLC\\uninstall.exe\"", out exe, out args);
             // Only the executable path is masked; the arguments are shown as they are.
-            Janitor.Activity.Detail("> " + Shell.Quote(Mask(exe)) + (args.Length > 0 ? " " + args : ""));
-            Janitor.Activity.Info("Started " + Path.GetFileName(exe) + " (process 8412). Waiting for it to finish…");
-            Janitor.Activity.Info("Waiting for helper Au_.exe (process 9020)");
-            Janitor.Activity.Ok(name + " is uninstalled (14 s)");
-            Janitor.Activity.Step("Looking for leftovers");
-            Janitor.Activity.Info(name + ": " + leftovers.Count + " leftovers ("
+            Activity.Detail("> " + Shell.Quote(Mask(exe)) + (args.Length > 0 ? " " + args : ""));
+            Activity.Info("Started " + Path.GetFileName(exe) + " (process 8412). Waiting for it to finish…");
+            Activity.Info("Waiting for helper Au_.exe (process 9020)");
+            Activity.Ok(name + " is uninstalled (14 s)");
+            Activity.Step("Looking for leftovers");
+            Activity.Info(name + ": " + leftovers.Count + " leftovers ("
                 + leftovers.Count(l => l.Confidence == Confidence.VeryHigh) + " safe, "
                 + leftovers.Count(l => l.Confidence == Confidence.Good) + " likely, "
                 + leftovers.Count(l => l.Confidence == Confidence.Questionable) + " unsure)");
             // Good or better counts as removed. The same rule is used in DemoRun, so the activity
             // log and history agree on what was removed and what was kept.
             var cleaned = leftovers.Where(l => l.Confidence >= Confidence.Good).ToList();
-            Janitor.Activity.Step("Removing " + cleaned.Count + " leftovers (keeping " + (leftovers.Count - cleaned.Count) + ")");
+            Activity.Step("Removing " + cleaned.Count + " leftovers (keeping " + (leftovers.Count - cleaned.Count) + ")");
             int n = 0;
             foreach (var l in cleaned)
             {
                 n++;
                 bool isReg = l.Type == LeftoverType.RegistryKey || l.Type == LeftoverType.RegistryValue;
                 // Backup numbers are padded to three digits, so the first one is 001_key.reg.
-                if (isReg) Janitor.Activity.Detail("Backing up " + l.Path + " → " + n.ToString("000") + "_key.reg");
-                Janitor.Activity.Ok((isReg ? "Deleted " : "Recycled ") + l.TypeText.ToLowerInvariant() + ": " + l.DisplayPath);
+                if (isReg) Activity.Detail("Backing up " + l.Path + " → " + n.ToString("000") + "_key.reg");
+                Activity.Ok((isReg ? "Deleted " : "Recycled ") + l.TypeText.ToLowerInvariant() + ": " + l.DisplayPath);
             }
-            Janitor.Activity.Ok("Finished");
-            Janitor.Activity.Busy(false);
+            Activity.Ok("Finished");
+            Activity.Busy(false);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace Janitor
                 up.Close();
 
                 // — ACTIVITY on a fresh log, then the demo's line walk-through —
-                Janitor.Activity.Clear();
+                Activity.Clear();
                 await Task.Delay(300);
                 NarrateDemoRun(vlc, leftovers);
                 main.ActivityWindow.Show(false);

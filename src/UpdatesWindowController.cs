@@ -168,8 +168,7 @@ namespace Janitor
                 SetWorking(true, "Updating " + it.Name + " (" + done + " of " + chosen.Count + ")…");
                 it.Status = "Updating…"; it.Tone = "Info"; it.Detail = "";
                 string msg = null; bool reinstall = false;
-                var captured = it;
-                bool success = await Task.Run(() => UpdateManager.Upgrade(captured, out msg, out reinstall));
+                bool success = await Task.Run(() => UpdateManager.Upgrade(it, out msg, out reinstall));
                 it.Status = success ? "Updated" : (reinstall ? "Needs reinstall" : "Failed");
                 it.Tone = success ? "Good" : (reinstall ? "Warn" : "Bad");
                 it.Detail = msg;
@@ -211,8 +210,7 @@ namespace Janitor
                     SetWorking(true, "Reinstalling " + it.Name + "…");
                     it.Status = "Reinstalling…"; it.Tone = "Info";
                     string msg = null;
-                    var captured = it;
-                    bool success = await Task.Run(() => UpdateManager.Reinstall(captured, out msg));
+                    bool success = await Task.Run(() => UpdateManager.Reinstall(it, out msg));
                     it.Status = success ? "Updated" : "Failed";
                     it.Tone = success ? "Good" : "Bad";
                     it.Detail = msg;
