@@ -24,7 +24,7 @@ namespace Janitor {
         public bool IsHidden { get; set; }
         public RegistryHive Hive { get; set; }
         public string RegistrySubKey { get; set; }
-        public AppKind Kind { get; set; }              // Program or Store (UWP) app
+        public AppKind Kind { get; set; }              // Desktop program or Store (UWP) app
         public string PackageFullName { get; set; }    // Store apps only
         public string PackageFamilyName { get; set; }  // Store apps only
         public string PackageName { get; set; }        // Store apps only
@@ -44,7 +44,7 @@ namespace Janitor {
             }
         }
 
-        // --- What removing this does, and whether that's dangerous (see Safety.cs)
+        // --- What removing this does, and whether that's dangerous (see SafetyRules.cs)
 
         SafetyInfo _safety = SafetyInfo.Normal;
         public SafetyInfo Safety {

@@ -178,7 +178,7 @@ public static class LeftoverScanner
 
     static bool IsSameApp(InstalledApp a, InstalledApp b)
     {
-        // A non-classic app never equals any entry, so every entry counts as "other".
+        // A Store app never equals any entry, so every entry counts as "other".
         if (a.Kind != AppKind.Desktop) return false;
         if (b.Hive == a.Hive &&
             string.Equals(b.RegistrySubKey, a.RegistrySubKey, StringComparison.OrdinalIgnoreCase))
